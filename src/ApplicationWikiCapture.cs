@@ -98,6 +98,8 @@ sealed class EditorCanvas : Button {
    e.Handled=true;
   }
  }
+ protected override AccessibleObject CreateAccessibilityInstance(){return new CanvasAccessibleObject(this);}
+ sealed class CanvasAccessibleObject:ControlAccessibleObject{readonly EditorCanvas canvas; public CanvasAccessibleObject(EditorCanvas owner):base(owner){canvas=owner;} public override string Value{get{return canvas.AccessibilityValue;}}}
  protected override void OnGotFocus(EventArgs e){base.OnGotFocus(e);AccessibilityNotifyClients(AccessibleEvents.Focus,-1);Invalidate();}
  protected override void OnLostFocus(EventArgs e){base.OnLostFocus(e);Invalidate();}
  /// <summary>

@@ -155,7 +155,7 @@ namespace WelsaTec.Capture {
  internal static class LocalDiagnostics {
   public static string Folder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelsaTec", "Capture"); } }
   public static string PathName { get { return Path.Combine(Folder, "diagnostics.ndjson"); } }
-  public static void Write(string stage, CaptureMode mode, long elapsedMilliseconds, Exception error) {
+  public static void Write(string stage, CaptureMode mode, long elapsedMilliseconds = 0, Exception error = null) {
    // Every failure is swallowed, so diagnostics never break the caller.
    try {
     Directory.CreateDirectory(Folder);
