@@ -59,7 +59,7 @@ namespace WelsaTec.Capture
             // Window mode completes on the click itself, with no drag.
             if (mode == CaptureMode.Window)
             {
-                Rectangle window = CaptureEngine.WindowAt(PointToScreen(e.Location));
+                Rectangle window = CaptureEngine.WindowAt(PointToScreen(e.Location), Handle);
                 if (!window.IsEmpty) Complete(window);
                 return;
             }
@@ -71,7 +71,7 @@ namespace WelsaTec.Capture
         private void PointerMove(object sender, MouseEventArgs e)
         {
             current = e.Location;
-            if (mode == CaptureMode.Window) hoverWindow = CaptureEngine.WindowAt(PointToScreen(e.Location));
+            if (mode == CaptureMode.Window) hoverWindow = CaptureEngine.WindowAt(PointToScreen(e.Location), Handle);
             // In fixed mode any pointer movement arms completion, so the next left release commits
             // the rectangle under the cursor.
             if (mode == CaptureMode.FixedRegion) dragging = true;
@@ -135,7 +135,7 @@ namespace WelsaTec.Capture
                 Point point = Cursor.Position;
                 NativeMethods.SetCursorPos(point.X + dx, point.Y + dy);
                 current = PointToClient(Cursor.Position);
-                hoverWindow = CaptureEngine.WindowAt(Cursor.Position);
+                hoverWindow = CaptureEngine.WindowAt(Cursor.Position, Handle);
             }
             else if (mode == CaptureMode.FixedRegion)
             {

@@ -43,6 +43,8 @@ namespace WelsaTec.Capture
         [DllImport("user32.dll")]
         public static extern IntPtr GetAncestor(IntPtr window, uint flags);
         [DllImport("user32.dll")]
+        public static extern IntPtr GetWindow(IntPtr window, uint command);
+        [DllImport("user32.dll")]
         public static extern bool IsWindowVisible(IntPtr window);
         [DllImport("user32.dll")]
         public static extern bool GetWindowRect(IntPtr window, out RECT rect);

@@ -26,10 +26,14 @@ namespace WelsaTec.Capture {
    // be read.
    return Screen.PrimaryScreen.Bounds;
   }
-  public static Rectangle WindowAt(Point point) {
+  public static Rectangle WindowAt(Point point, IntPtr overlay = default(IntPtr)) {
    IntPtr w = NativeMethods.WindowFromPoint(point);
    w = NativeMethods.GetAncestor(w, 2u);
    NativeMethods.RECT r;
+   // The capture overlay covers the desktop and would always be found, so the search goes on
+   // beneath it in z-order (GetWindow 2 is GW_HWNDNEXT) to the next visible window at the point.
+   if (overlay != IntPtr.Zero && w == NativeMethods.GetAncestor(overlay, 2u))
+    do w = NativeMethods.GetWindow(w, 2u); while (w != IntPtr.Zero && !(NativeMethods.IsWindowVisible(w) && NativeMethods.GetWindowRect(w, out r) && Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom).Contains(point)));
    if (w != IntPtr.Zero && NativeMethods.IsWindowVisible(w) && NativeMethods.GetWindowRect(w, out r)) return Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom);
    // Returns Rectangle.Empty when no visible window is found, and Capture rejects that size.
    return Rectangle.Empty;
