@@ -422,6 +422,7 @@ namespace WelsaTec.Capture
             if (e.Control && e.Shift && e.KeyCode == Keys.B) { ScanCodes(sender, e); e.Handled = true; return; }
             if (e.Control && e.Shift && e.KeyCode == Keys.C) { CopyRecognizedText(sender, e); e.Handled = true; return; }
             if (e.Control && e.Shift && e.KeyCode == Keys.R) { AutoRedactSensitive(sender, e); e.Handled = true; return; }
+            if (e.Control && e.KeyCode == Keys.C) { CopyImage(sender, e); e.Handled = true; return; }
             if (e.Control && e.KeyCode == Keys.S) { if (e.Shift) SaveAs(sender, e); else SaveCurrent(sender, e); e.Handled = true; return; }
             if (e.Control && e.KeyCode == Keys.Z) { Undo(sender, e); e.Handled = true; return; }
             if (e.Control && e.KeyCode == Keys.Y) { Redo(sender, e); e.Handled = true; return; }

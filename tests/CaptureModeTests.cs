@@ -52,21 +52,6 @@ namespace WelsaTec.Capture.Tests
             using (Image image = Image.FromFile(saved)) return new Bitmap(image);
         }
 
-        /// <summary>
-        /// Mean channel difference between image and the part of expected at offset.
-        /// </summary>
-        private static double Difference(Bitmap image, Bitmap expected, Point offset)
-        {
-            long total = 0, samples = 0;
-            for (int y = 0; y < image.Height; y += 3)
-                for (int x = 0; x < image.Width; x += 3)
-                {
-                    Color a = image.GetPixel(x, y), b = expected.GetPixel(x + offset.X, y + offset.Y);
-                    total += Math.Abs(a.R - b.R) + Math.Abs(a.G - b.G) + Math.Abs(a.B - b.B); samples += 3;
-                }
-            return total / (double)samples;
-        }
-
         [Fact]
         public void RegionDragSavesTheDraggedScreenPixels()
         {
@@ -79,7 +64,7 @@ namespace WelsaTec.Capture.Tests
                 using (Bitmap saved = CaptureAndLoad(bounds))
                 {
                     Assert.Equal(new Size(200, 150), saved.Size);
-                    Assert.Equal(0, Difference(saved, content, new Point(50, 30)));
+                    Assert.Equal(0, TestSupport.Difference(saved, content, new Point(50, 30)));
                 }
             }
         }
@@ -102,7 +87,7 @@ namespace WelsaTec.Capture.Tests
                 TestSupport.Input("windowfocus --sync " + target.Handle.ToInt64());
                 Rectangle bounds = CaptureEngine.ActiveWindowBounds();
                 Assert.Equal(TargetBounds, bounds);
-                using (Bitmap saved = CaptureAndLoad(bounds)) Assert.Equal(0, Difference(saved, content, Point.Empty));
+                using (Bitmap saved = CaptureAndLoad(bounds)) Assert.Equal(0, TestSupport.Difference(saved, content, Point.Empty));
             }
         }
 
@@ -141,28 +126,6 @@ namespace WelsaTec.Capture.Tests
         }
 
         /// <summary>
-        /// Random colour bands, so that every part of the content is unlike every other.
-        /// </summary>
-        private static Bitmap Bands(int width, int height, bool horizontal)
-        {
-            Random random = new Random(7);
-            Bitmap bitmap = new Bitmap(width, height);
-            using (Graphics graphics = Graphics.FromImage(bitmap))
-            {
-                graphics.Clear(Color.White);
-                for (int along = 0; along < (horizontal ? width : height); along += 6)
-                    for (int half = 0; half < 2; half++)
-                        using (SolidBrush brush = new SolidBrush(Color.FromArgb(random.Next(256), random.Next(256), random.Next(256))))
-                        {
-                            int across = (horizontal ? height : width) / 2;
-                            if (horizontal) graphics.FillRectangle(brush, along + half * 3, half * across, 6, across);
-                            else graphics.FillRectangle(brush, half * across, along + half * 3, across, 6);
-                        }
-            }
-            return bitmap;
-        }
-
-        /// <summary>
         /// Runs capture on a worker thread, as CaptureWindow does, against a Tk window that
         /// scrolls content, and checks that the view is back at its start afterwards.
         /// </summary>
@@ -180,7 +143,7 @@ namespace WelsaTec.Capture.Tests
                     Thread.Sleep(300);
                     capture(TargetBounds);
                     Thread.Sleep(300);
-                    using (Bitmap after = CaptureEngine.Capture(TargetBounds, false)) Assert.Equal(0, Difference(after, content, Point.Empty));
+                    using (Bitmap after = CaptureEngine.Capture(TargetBounds, false)) Assert.Equal(0, TestSupport.Difference(after, content, Point.Empty));
                 }
                 finally { wish.Kill(); }
             }
@@ -191,7 +154,7 @@ namespace WelsaTec.Capture.Tests
         [InlineData(true)]
         public void ScrollingStitchesTheWholeContent(bool horizontal)
         {
-            using (Bitmap content = horizontal ? Bands(900, 300, true) : Bands(300, 900, false))
+            using (Bitmap content = horizontal ? TestSupport.Bands(900, 300, true) : TestSupport.Bands(300, 900, false))
                 WithScrollingWindow(content, bounds =>
                 {
                     Task<Bitmap> task = Task.Run(() => horizontal
@@ -201,7 +164,7 @@ namespace WelsaTec.Capture.Tests
                     using (Bitmap stitched = task.Result)
                     {
                         Assert.Equal(content.Size, stitched.Size);
-                        Assert.Equal(0, Difference(stitched, content, Point.Empty));
+                        Assert.Equal(0, TestSupport.Difference(stitched, content, Point.Empty));
                     }
                 });
         }
@@ -209,7 +172,7 @@ namespace WelsaTec.Capture.Tests
         [Fact]
         public void CancelledScrollingThrowsAndScrollsBack()
         {
-            using (Bitmap content = Bands(300, 900, false))
+            using (Bitmap content = TestSupport.Bands(300, 900, false))
                 WithScrollingWindow(content, bounds =>
                 {
                     Assert.Throws<OperationCanceledException>(() => AdvancedCapture.CaptureScrolling(bounds, 30, new CancellationToken(true), null));
