@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -20,7 +21,7 @@ namespace WelsaTec.Capture.Tests
         public readonly EditorCanvas Canvas;
         private readonly ToolStrip toolbar;
         private readonly StatusStrip status;
-        public readonly System.Collections.Generic.List<string> StatusTexts = new System.Collections.Generic.List<string>();
+        public readonly List<string> StatusTexts = new List<string>();
 
         public Editor(Bitmap source, string extension = ".png")
         {
@@ -78,7 +79,7 @@ namespace WelsaTec.Capture.Tests
             Click("Editing canvas");
         }
 
-        private string Position(Point pixel) { Point point = Screen(pixel); return point.X + " " + point.Y; }
+        public string Position(Point pixel) { Point point = Screen(pixel); return point.X + " " + point.Y; }
 
         public Bitmap Saved()
         {
@@ -285,7 +286,7 @@ namespace WelsaTec.Capture.Tests
                 // 31 steps, then 31 undos: only 30 snapshots are kept, so the first step stays.
                 editor.Click("Step");
                 string input = "";
-                for (int i = 0; i < 31; i++) input += "mousemove " + string.Join(" ", editor.Screen(new Point(20 + 37 * (i % 8), 22 + 45 * (i / 8))).X, editor.Screen(new Point(20 + 37 * (i % 8), 22 + 45 * (i / 8))).Y) + " click 1 sleep 0.05 ";
+                for (int i = 0; i < 31; i++) input += "mousemove " + editor.Position(new Point(20 + 37 * (i % 8), 22 + 45 * (i / 8))) + " click 1 sleep 0.05 ";
                 TestSupport.Input(input + "key --repeat 31 --delay 30 ctrl+z");
                 using (Bitmap result = editor.Saved())
                 {
@@ -302,11 +303,11 @@ namespace WelsaTec.Capture.Tests
             using (Editor editor = new Editor(source, ".jpg"))
             {
                 byte[] original = File.ReadAllBytes(editor.File);
-                editor.ClickAt(new Point(150, 100), "key ctrl+s");
-                Assert.NotEqual(original, File.ReadAllBytes(editor.File));
-                TestSupport.Input("key ctrl+z ctrl+s");
+                editor.Click("Editing canvas");
+                TestSupport.Input("mousemove " + editor.Position(new Point(150, 100)) + " key ctrl+s");
+                Assert.Equal(Localizer.T("edit") + " — image.jpg", editor.Form.Text);
                 Assert.Equal(original, File.ReadAllBytes(editor.File));
-                TestSupport.Input("key ctrl+y ctrl+s");
+                editor.ClickAt(new Point(150, 100), "key ctrl+s");
                 byte[] edited = File.ReadAllBytes(editor.File);
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, edited.Take(2));
                 Assert.NotEqual(original, edited);
