@@ -18,16 +18,7 @@ namespace WelsaTec.Capture.Tests
     /// </summary>
     public class CaptureModeTests
     {
-        private static readonly Rectangle TargetBounds = new Rectangle(100, 100, 300, 300);
-
-        private static Form ShowTarget(Bitmap content)
-        {
-            Form form = new Form { StartPosition = FormStartPosition.Manual, FormBorderStyle = FormBorderStyle.None, Bounds = TargetBounds, ShowInTaskbar = false };
-            form.Controls.Add(new PictureBox { Image = content, Size = content.Size });
-            form.Show();
-            TestSupport.Pump(500);
-            return form;
-        }
+        private static readonly Rectangle TargetBounds = TestSupport.TargetBounds;
 
         /// <summary>
         /// Shows the overlay modally while xdotool gives it the input.
@@ -57,7 +48,7 @@ namespace WelsaTec.Capture.Tests
         {
             TestSupport.Reset();
             using (Bitmap content = TestSupport.Pattern(300, 300))
-            using (Form target = ShowTarget(content))
+            using (Form target = TestSupport.ShowTarget(content))
             {
                 Rectangle bounds = RunOverlay(CaptureMode.Region, "mousemove 150 130 mousedown 1 mousemove 250 200 mousemove 350 280 mouseup 1", DialogResult.OK);
                 Assert.Equal(new Rectangle(150, 130, 200, 150), bounds);
@@ -82,7 +73,7 @@ namespace WelsaTec.Capture.Tests
         {
             TestSupport.Reset();
             using (Bitmap content = TestSupport.Pattern(300, 300))
-            using (Form target = ShowTarget(content))
+            using (Form target = TestSupport.ShowTarget(content))
             {
                 TestSupport.Input("windowfocus --sync " + target.Handle.ToInt64());
                 Rectangle bounds = CaptureEngine.ActiveWindowBounds();
@@ -96,7 +87,7 @@ namespace WelsaTec.Capture.Tests
         {
             TestSupport.Reset();
             using (Bitmap content = TestSupport.Pattern(300, 300))
-            using (Form target = ShowTarget(content))
+            using (Form target = TestSupport.ShowTarget(content))
             {
                 Assert.Equal(TargetBounds, RunOverlay(CaptureMode.Window, "mousemove 250 250 sleep 0.3 click 1", DialogResult.OK));
                 Assert.Equal(Rectangle.Empty, RunOverlay(CaptureMode.Window, "mousemove 900 600 sleep 0.3 click 1 sleep 0.5 key Escape", DialogResult.Cancel));

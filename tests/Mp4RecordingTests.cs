@@ -46,28 +46,27 @@ namespace WelsaTec.Capture.Tests
             SettingsStore.Current.Mp4Seconds = 1; SettingsStore.Current.Mp4FramesPerSecond = 5;
             Directory.CreateDirectory(SettingsStore.Current.OutputFolder);
             using (Bitmap quadrants = new Bitmap(300, 300))
-            using (Form target = new Form { StartPosition = FormStartPosition.Manual, FormBorderStyle = FormBorderStyle.None, Bounds = new Rectangle(100, 100, 300, 300), ShowInTaskbar = false })
             {
                 using (Graphics graphics = Graphics.FromImage(quadrants))
                 {
                     graphics.FillRectangle(Brushes.Red, 0, 0, 150, 150); graphics.FillRectangle(Brushes.Lime, 150, 0, 150, 150);
                     graphics.FillRectangle(Brushes.Blue, 0, 150, 150, 150); graphics.FillRectangle(Brushes.White, 150, 150, 150, 150);
                 }
-                target.Controls.Add(new PictureBox { Image = quadrants, Size = quadrants.Size });
-                target.Show();
-                TestSupport.Pump(500);
-                // 151 × 101 is trimmed to 150 × 100: 75 rows above the quadrants' middle, 25 below.
-                Rectangle bounds = new Rectangle(175, 175, 151, 101);
-                string temporary = Path.Combine(SettingsStore.Current.OutputFolder, ".welsatec-capture-" + Guid.NewGuid().ToString("N") + ".tmp.mp4");
-                AdvancedCapture.RecordMp4(bounds, temporary, SettingsStore.Current.Mp4Seconds, SettingsStore.Current.Mp4FramesPerSecond, SettingsStore.Current.IncludeCursor, SettingsStore.Current.AudioSource);
-                string saved = ImageFiles.CommitTemporary(temporary, "MP4");
-                Assert.EndsWith(".mp4", saved);
-                Assert.Equal("h264,150,100,5", Probe(saved, "v:0", "codec_name,width,height,nb_read_frames"));
-                Assert.Equal("", Probe(saved, "a", "codec_name"));
-                byte[] first = Run("ffmpeg", "-i \"" + saved + "\" -frames:v 1 -f rawvideo -pix_fmt rgb24 -");
-                Assert.Equal(150 * 100 * 3, first.Length);
-                AssertColor(Color.Red, first, 150, 30, 30); AssertColor(Color.Lime, first, 150, 120, 30);
-                AssertColor(Color.Blue, first, 150, 30, 90); AssertColor(Color.White, first, 150, 120, 90);
+                using (Form target = TestSupport.ShowTarget(quadrants))
+                {
+                    // 151 × 101 is trimmed to 150 × 100: 75 rows above the quadrants' middle, 25 below.
+                    Rectangle bounds = new Rectangle(175, 175, 151, 101);
+                    string temporary = Path.Combine(SettingsStore.Current.OutputFolder, ".welsatec-capture-" + Guid.NewGuid().ToString("N") + ".tmp.mp4");
+                    AdvancedCapture.RecordMp4(bounds, temporary, SettingsStore.Current.Mp4Seconds, SettingsStore.Current.Mp4FramesPerSecond, SettingsStore.Current.IncludeCursor, SettingsStore.Current.AudioSource);
+                    string saved = ImageFiles.CommitTemporary(temporary, "MP4");
+                    Assert.EndsWith(".mp4", saved);
+                    Assert.Equal("h264,150,100,5", Probe(saved, "v:0", "codec_name,width,height,nb_read_frames"));
+                    Assert.Equal("", Probe(saved, "a", "codec_name"));
+                    byte[] first = Run("ffmpeg", "-i \"" + saved + "\" -frames:v 1 -f rawvideo -pix_fmt rgb24 -");
+                    Assert.Equal(150 * 100 * 3, first.Length);
+                    AssertColor(Color.Red, first, 150, 30, 30); AssertColor(Color.Lime, first, 150, 120, 30);
+                    AssertColor(Color.Blue, first, 150, 30, 90); AssertColor(Color.White, first, 150, 120, 90);
+                }
             }
         }
 

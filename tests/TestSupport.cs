@@ -27,6 +27,20 @@ namespace WelsaTec.Capture.Tests
             return root;
         }
 
+        public static readonly Rectangle TargetBounds = new Rectangle(100, 100, 300, 300);
+
+        /// <summary>
+        /// A borderless window of the test's own showing content at TargetBounds.
+        /// </summary>
+        public static Form ShowTarget(Bitmap content)
+        {
+            Form form = new Form { StartPosition = FormStartPosition.Manual, FormBorderStyle = FormBorderStyle.None, Bounds = TargetBounds, ShowInTaskbar = false };
+            form.Controls.Add(new PictureBox { Image = content, Size = content.Size });
+            form.Show();
+            Pump(500);
+            return form;
+        }
+
         public static T Find<T>(Control root, string accessibleName) where T : Control
         {
             foreach (Control child in root.Controls)
