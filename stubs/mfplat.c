@@ -15,23 +15,11 @@
 #include <unistd.h>
 #include <sys/wait.h>
 
-typedef int32_t HRESULT;
-typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
+#include "com.h"
 
-#define S_OK 0
-#define E_NOTIMPL ((HRESULT)0x80004001)
-#define E_NOINTERFACE ((HRESULT)0x80004002)
-#define E_POINTER ((HRESULT)0x80004003)
-#define E_FAIL ((HRESULT)0x80004005)
-#define E_INVALIDARG ((HRESULT)0x80070057)
-#define E_OUTOFMEMORY ((HRESULT)0x8007000E)
 #define MF_E_INVALIDMEDIATYPE ((HRESULT)0xC00D36B4)
 #define MF_E_INVALIDSTREAMNUMBER ((HRESULT)0xC00D36B3)
 #define MF_E_INVALIDREQUEST ((HRESULT)0xC00D36B2)
-
-/* Media subtypes share the base GUID XXXXXXXX-0000-0010-8000-00AA00389B71. */
-#define MEDIATYPE(code) { code, 0x0000, 0x0010, { 0x80, 0x00, 0x00, 0xaa, 0x00, 0x38, 0x9b, 0x71 } }
-static const GUID IID_IUnknown = { 0x00000000, 0x0000, 0x0000, { 0xc0, 0, 0, 0, 0, 0, 0, 0x46 } };
 static const GUID IID_IMFAttributes = { 0x2cd2d921, 0xc447, 0x44a7, { 0xa1, 0x3c, 0x4a, 0xda, 0xbf, 0xc2, 0x47, 0xe3 } };
 static const GUID IID_IMFMediaType = { 0x44ae0fa8, 0xea31, 0x4109, { 0x8d, 0x2e, 0x4c, 0xae, 0x49, 0x97, 0xc5, 0x55 } };
 static const GUID IID_IMFSample = { 0xc40a00f2, 0xb93a, 0x4d80, { 0xae, 0x8c, 0x5a, 0x1c, 0x63, 0x4f, 0x58, 0xe4 } };
@@ -53,54 +41,6 @@ static const GUID MFVideoFormat_RGB32 = MEDIATYPE(0x00000016);
 static const GUID MFAudioFormat_AAC = MEDIATYPE(0x00001610);
 static const GUID MFAudioFormat_Float = MEDIATYPE(0x00000003);
 static const GUID MFAudioFormat_PCM = MEDIATYPE(0x00000001);
-
-static int same(const GUID *a, const GUID *b) { return memcmp(a, b, sizeof(GUID)) == 0; }
-
-/* Every object starts with its vtable, a reference count and the interfaces it answers to. */
-typedef struct object
-{
-    void **vtable;
-    int references;
-    const GUID *interfaces[2];
-    void (*destroy)(struct object *);
-} object;
-
-static HRESULT QueryInterface(object *self, const GUID *iid, void **result)
-{
-    if (!result) return E_POINTER;
-    *result = NULL;
-    if (!same(iid, &IID_IUnknown) && !same(iid, self->interfaces[0]) && !(self->interfaces[1] && same(iid, self->interfaces[1]))) return E_NOINTERFACE;
-    __sync_add_and_fetch(&self->references, 1);
-    *result = self;
-    return S_OK;
-}
-
-static uint32_t AddRef(object *self) { return __sync_add_and_fetch(&self->references, 1); }
-
-static uint32_t Release(object *self)
-{
-    int left = __sync_sub_and_fetch(&self->references, 1);
-    if (left == 0) { self->destroy(self); free(self); }
-    return left;
-}
-
-static HRESULT NotImplemented(void) { return E_NOTIMPL; }
-
-static void *create(size_t size, void **vtable, const GUID *first, const GUID *second, void (*destroy)(object *))
-{
-    object *self = calloc(1, size);
-    if (!self) return NULL;
-    self->vtable = vtable; self->references = 1;
-    self->interfaces[0] = first; self->interfaces[1] = second; self->destroy = destroy;
-    return self;
-}
-
-/* Fills a vtable: IUnknown, then E_NOTIMPL in every slot the caller does not set. */
-static void fill(void **vtable, int slots)
-{
-    vtable[0] = QueryInterface; vtable[1] = AddRef; vtable[2] = Release;
-    for (int i = 3; i < slots; i++) vtable[i] = NotImplemented;
-}
 
 /* IMFMediaType: an attribute store that keeps GUID, UINT32 and UINT64 values. */
 #define MAX_ATTRIBUTES 32

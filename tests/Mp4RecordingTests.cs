@@ -71,6 +71,40 @@ namespace WelsaTec.Capture.Tests
         }
 
         [Fact]
+        public void SystemSoundIsRecordedAsLongAsTheVideo()
+        {
+            string root = TestSupport.Reset();
+            SettingsStore.Current.Mp4Seconds = 2; SettingsStore.Current.Mp4FramesPerSecond = 10; SettingsStore.Current.AudioSource = "System";
+            Directory.CreateDirectory(SettingsStore.Current.OutputFolder);
+            // The stand-in output device plays four seconds of a 440 Hz tone at half scale, mono 44.1 kHz float.
+            string tone = Path.Combine(root, "tone.wav");
+            using (WaveFileWriter writer = new WaveFileWriter(tone, WaveFormat.CreateIeeeFloatWaveFormat(44100, 1)))
+                for (int i = 0; i < 44100 * 4; i++) writer.WriteSample((float)(0.5 * Math.Sin(i * 2 * Math.PI * 440 / 44100)));
+            Environment.SetEnvironmentVariable("COREAUDIO_WAV", tone);
+            try
+            {
+                string temporary = Path.Combine(SettingsStore.Current.OutputFolder, ".welsatec-capture-" + Guid.NewGuid().ToString("N") + ".tmp.mp4");
+                AdvancedCapture.RecordMp4(new Rectangle(100, 100, 160, 120), temporary, SettingsStore.Current.Mp4Seconds, SettingsStore.Current.Mp4FramesPerSecond, SettingsStore.Current.IncludeCursor, SettingsStore.Current.AudioSource);
+                string saved = ImageFiles.CommitTemporary(temporary, "MP4");
+                Assert.Equal("aac,44100,1", Probe(saved, "a:0", "codec_name,sample_rate,channels"));
+                byte[] sound = Run("ffmpeg", "-i \"" + saved + "\" -map 0:a -f f32le -");
+                int count = sound.Length / 4, crossings = 0;
+                double seconds = count / 44100.0, squares = 0;
+                for (int i = 1; i < count; i++)
+                {
+                    float value = BitConverter.ToSingle(sound, i * 4);
+                    squares += value * value;
+                    if ((value >= 0) != (BitConverter.ToSingle(sound, i * 4 - 4) >= 0)) crossings++;
+                }
+                Assert.InRange(seconds, 1.6, 2.6);
+                // A half-scale sine has an RMS of 0.354, and a 440 Hz tone crosses zero 880 times a second.
+                Assert.InRange(Math.Sqrt(squares / count), 0.3, 0.4);
+                Assert.InRange(crossings / seconds, 840, 920);
+            }
+            finally { Environment.SetEnvironmentVariable("COREAUDIO_WAV", null); }
+        }
+
+        [Fact]
         public void AudioStreamKeepsTheNormalizedRateAndChannels()
         {
             string file = Path.Combine(TestSupport.Reset(), "audio.mp4");
