@@ -24,7 +24,10 @@ static const GUID IID_IUnknown = { 0x00000000, 0x0000, 0x0000, { 0xc0, 0, 0, 0, 
 
 static int same(const GUID *a, const GUID *b) { return memcmp(a, b, sizeof(GUID)) == 0; }
 
-/* Every object starts with its vtable, a reference count and the interfaces it answers to. */
+/*
+ * Every object starts with its vtable, a reference count and the interfaces it answers to;
+ * destroy, where set, frees what the object holds before the object itself is freed.
+ */
 typedef struct object
 {
     void **vtable;
@@ -48,7 +51,7 @@ static uint32_t AddRef(object *self) { return __sync_add_and_fetch(&self->refere
 static uint32_t Release(object *self)
 {
     int left = __sync_sub_and_fetch(&self->references, 1);
-    if (left == 0) { self->destroy(self); free(self); }
+    if (left == 0) { if (self->destroy) self->destroy(self); free(self); }
     return left;
 }
 

@@ -41,8 +41,6 @@ typedef struct { uint16_t tag, channels; uint32_t rate, bytes_per_second; uint16
 typedef struct { wave_format format; uint16_t valid_bits; uint32_t channel_mask; GUID subformat; } wave_format_extensible;
 #pragma pack(pop)
 
-static void nothing(object *self) { (void)self; }
-
 /* IMMDevice: an endpoint, its mix format as WAVEFORMATEXTENSIBLE and the sound it plays. */
 typedef struct { object base; int render; wave_format_extensible mix; uint8_t *sound; size_t length; } device;
 
@@ -109,6 +107,8 @@ static uint64_t made(audio_client *self)
     return self->made_before_start + (uint64_t)nanoseconds * self->device->mix.format.rate / 1000000000ULL;
 }
 
+static int packet_ready(audio_client *self) { return made(self) - self->released >= self->packet_frames; }
+
 /* IAudioCaptureClient: one packet of the WAV file's bytes, or a silent one. */
 typedef struct { object base; audio_client *client; } capture_client;
 
@@ -116,7 +116,7 @@ static HRESULT GetNextPacketSize(capture_client *self, uint32_t *frames)
 {
     audio_client *client = self->client;
     if (!frames) return E_POINTER;
-    *frames = made(client) - client->released >= client->packet_frames ? client->packet_frames : 0;
+    *frames = packet_ready(client) ? client->packet_frames : 0;
     return S_OK;
 }
 
@@ -126,7 +126,7 @@ static HRESULT GetBuffer(capture_client *self, uint8_t **data, uint32_t *frames,
     device *source = client->device;
     if (!data || !frames || !flags) return E_POINTER;
     *data = NULL; *frames = 0; *flags = 0;
-    if (made(client) - client->released < client->packet_frames) return AUDCLNT_S_BUFFER_EMPTY;
+    if (!packet_ready(client)) return AUDCLNT_S_BUFFER_EMPTY;
     size_t size = (size_t)client->packet_frames * source->mix.format.block, offset = client->released * source->mix.format.block;
     size_t copied = offset < source->length ? (source->length - offset < size ? source->length - offset : size) : 0;
     if (copied) memcpy(client->packet, source->sound + offset, copied);
@@ -289,7 +289,7 @@ HRESULT CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const
     *result = NULL;
     if (!same(clsid, &CLSID_MMDeviceEnumerator)) return REGDB_E_CLASSNOTREG;
     if (!enumerator_vtable[0]) { fill(enumerator_vtable, 8); enumerator_vtable[4] = GetDefaultAudioEndpoint; }
-    object *enumerator = create(sizeof(object), enumerator_vtable, &IID_IMMDeviceEnumerator, NULL, nothing);
+    object *enumerator = create(sizeof(object), enumerator_vtable, &IID_IMMDeviceEnumerator, NULL, NULL);
     if (!enumerator) return E_OUTOFMEMORY;
     HRESULT hr = QueryInterface(enumerator, iid, result);
     Release(enumerator);

@@ -88,7 +88,6 @@ static int is(media_type *type, const GUID *key, const GUID *value)
 }
 
 static void *media_type_vtable[38];
-static void nothing(object *self) { (void)self; }
 
 HRESULT MFCreateMediaType(void **result)
 {
@@ -98,7 +97,7 @@ HRESULT MFCreateMediaType(void **result)
         fill(media_type_vtable, 38);
         media_type_vtable[3 + 18] = SetUINT32; media_type_vtable[3 + 19] = SetUINT64; media_type_vtable[3 + 21] = SetGUID;
     }
-    *result = create(sizeof(media_type), media_type_vtable, &IID_IMFMediaType, &IID_IMFAttributes, nothing);
+    *result = create(sizeof(media_type), media_type_vtable, &IID_IMFMediaType, &IID_IMFAttributes, NULL);
     return *result ? S_OK : E_OUTOFMEMORY;
 }
 
