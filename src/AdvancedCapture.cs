@@ -434,8 +434,8 @@ namespace WelsaTec.Capture
             bounds.Height &= ~1;
             if (bounds.Width < 2 || bounds.Height < 2) throw new ArgumentException("The MP4 capture region is too small.");
             int frameCount = seconds * framesPerSecond;
-            // Integer division rounds the interval down, for example 1000 / 30 = 33 ms.
-            int intervalMilliseconds = 1000 / framesPerSecond;
+            // The interval is kept exact, for example 1000 / 30 = 33.33 ms.
+            double intervalMilliseconds = 1000.0 / framesPerSecond;
             var next = DateTime.UtcNow;
             // Scale the bitrate with the pixel rate, within fixed limits.
             int bitrate = Math.Max(750000, Math.Min(12000000, bounds.Width * bounds.Height * framesPerSecond / 5));
@@ -490,8 +490,9 @@ namespace WelsaTec.Capture
                             byte[] audioBuffer;
                             while (audioQueue.TryDequeue(out audioBuffer)) encoder.WriteAudio(audioBuffer, audioBuffer.Length);
                             using (Bitmap frame = CaptureEngine.Capture(bounds, includeCursor)) encoder.WriteFrame(frame);
-                            next = next.AddMilliseconds(intervalMilliseconds);
-                            int sleep = (int)(next - DateTime.UtcNow).TotalMilliseconds;
+                            // Each frame is due at a fixed time from the start, so rounding never adds up.
+                            var target = next.AddMilliseconds((index + 1) * intervalMilliseconds);
+                            int sleep = (int)(target - DateTime.UtcNow).TotalMilliseconds;
                             if (sleep > 0) Thread.Sleep(sleep);
                         }
                         if (waveIn != null)

@@ -70,6 +70,8 @@ sealed class EditorCanvas : Button {
   if(!drawing)return; end=ip; if(Tool==EditTool.Pen||Tool==EditTool.Highlight)points.Add(ip); Invalidate();
  }
  protected override void OnMouseUp(MouseEventArgs e){base.OnMouseUp(e); if(drawing && e.Button==MouseButtons.Left){end=ToImage(e.Location);Finish();}}
+ // A button leaves arrow keys to the form, which would move the focus; the canvas takes them itself.
+ protected override bool IsInputKey(Keys keyData){Keys k=keyData&Keys.KeyCode;return k==Keys.Left||k==Keys.Right||k==Keys.Up||k==Keys.Down||base.IsInputKey(keyData);}
  protected override void OnKeyDown(KeyEventArgs e){
   base.OnKeyDown(e);
   int step=e.Shift?10:1;
@@ -134,7 +136,7 @@ sealed class EditorCanvas : Button {
  }
 }
 public sealed class Mp4Encoder:IDisposable {
- const int MfVersion=0x20070; readonly int width,height,fps,stream,audioStream,audioBlock,audioRate; readonly long duration; MfNative.IMFSinkWriter writer; long nextTime; long audioNextTime; bool finalized;
+ const int MfVersion=0x20070; readonly int width,height,fps,stream,audioStream,audioBlock,audioRate; readonly long duration; MfNative.IMFSinkWriter writer; long nextTime; long audioNextTime; bool finalized,disposed;
  readonly object writerLock=new object();
  public Mp4Encoder(string path,int width,int height,int fps,int bitrate):this(path,width,height,fps,bitrate,0,0,0,false){}
  public Mp4Encoder(string path,int width,int height,int fps,int bitrate,int audioSampleRate,int audioChannels,int audioBitsPerSample,bool audioFloat){
@@ -218,10 +220,10 @@ public sealed class Mp4Encoder:IDisposable {
   lock(writerLock){Check(writer.Finalize_());finalized=true;}
  }
  /// <summary>
- /// Errors from finalizing are swallowed so the writer is always released and the startup is always
- /// matched by a shutdown.
+ /// Errors from finalizing are swallowed so the writer is always released and the startup is matched
+ /// by one shutdown, however often Dispose is called.
  /// </summary>
- public void Dispose(){try{if(writer!=null&&!finalized)Finish();}catch{}finally{Release(writer);writer=null;MfNative.MFShutdown();}}
+ public void Dispose(){if(disposed)return;disposed=true;try{if(writer!=null&&!finalized)Finish();}catch{}finally{Release(writer);writer=null;MfNative.MFShutdown();}}
  /// <summary>
  /// Packs two 32-bit values into one attribute with the first in the high half, e.g.
  /// Pack(1920,1080) is 1920&lt;&lt;32 | 1080, as the frame size and ratio attributes expect.

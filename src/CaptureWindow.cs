@@ -27,6 +27,7 @@ namespace WelsaTec.Capture
   readonly Button cancelCapture=new Button();
   HwndSource source;
   bool captureInProgress;
+  bool applyingProfile;
   CancellationTokenSource captureCancellation;
   int historyLimit=120;
   public CaptureWindow()
@@ -275,8 +276,12 @@ namespace WelsaTec.Capture
      catch(Exception ex){MessageBox.Show(ex.Message,Localizer.T("app"));}
     }
   }
+  /// <summary>
+  /// SaveSettings is held off while the controls are set, so their change events do not write the
+  /// old values still shown over the loaded profile.
+  /// </summary>
   void ApplyProfileToUi()
-  {delay.SelectedItem=SettingsStore.Current.DelaySeconds.ToString();format.SelectedItem=SettingsStore.Current.Format;language.SelectedItem=SettingsStore.Current.Language;includeCursor.IsChecked=SettingsStore.Current.IncludeCursor;copyAfter.IsChecked=SettingsStore.Current.CopyAfterCapture;autoSave.IsChecked=SettingsStore.Current.SaveAfterCapture;openEditor.IsChecked=SettingsStore.Current.OpenEditor;LoadHistory();}
+  {applyingProfile=true;delay.SelectedItem=SettingsStore.Current.DelaySeconds.ToString();format.SelectedItem=SettingsStore.Current.Format;language.SelectedItem=SettingsStore.Current.Language;includeCursor.IsChecked=SettingsStore.Current.IncludeCursor;copyAfter.IsChecked=SettingsStore.Current.CopyAfterCapture;autoSave.IsChecked=SettingsStore.Current.SaveAfterCapture;openEditor.IsChecked=SettingsStore.Current.OpenEditor;applyingProfile=false;LoadHistory();}
   bool CommitHotkeys(string oldRegion,string oldActive)
   {
    // With no window handle yet, nothing can be registered, so the new values are accepted as they
@@ -301,7 +306,7 @@ namespace WelsaTec.Capture
    SaveSettings(sender,e);
   }
   void SaveSettings(object sender,EventArgs e)
-  {int seconds;if(delay.SelectedItem!=null&&int.TryParse(delay.SelectedItem.ToString(),out seconds))SettingsStore.Current.DelaySeconds=seconds;if(format.SelectedItem!=null)SettingsStore.Current.Format=format.SelectedItem.ToString();
+  {if(applyingProfile)return;int seconds;if(delay.SelectedItem!=null&&int.TryParse(delay.SelectedItem.ToString(),out seconds))SettingsStore.Current.DelaySeconds=seconds;if(format.SelectedItem!=null)SettingsStore.Current.Format=format.SelectedItem.ToString();
    SettingsStore.Current.IncludeCursor=includeCursor.IsChecked==true;SettingsStore.Current.CopyAfterCapture=copyAfter.IsChecked==true;SettingsStore.Current.SaveAfterCapture=autoSave.IsChecked==true;SettingsStore.Current.OpenEditor=openEditor.IsChecked==true;SettingsStore.Save();}
   /// <summary>
   /// The IsLoaded check stops the initial FillCombo selection from saving the language and showing

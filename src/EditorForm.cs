@@ -23,7 +23,7 @@ namespace WelsaTec.Capture
         private float zoom = 1f;
         private string currentPath;
         private string currentProjectPath;
-        private readonly byte[] originalFileBytes;
+        private byte[] originalFileBytes;
         private int editDepth;
 
         public EditorForm(Bitmap source, string path)
@@ -345,7 +345,7 @@ namespace WelsaTec.Capture
                     data.Undo.Clear();
                     for (int i = data.Redo.Count - 1; i >= 0; i--) redo.Push(data.Redo[i]);
                     data.Redo.Clear();
-                    editDepth = data.EditDepth; currentPath = data.ExportPath; currentProjectPath = open.FileName;
+                    editDepth = data.EditDepth; currentPath = data.ExportPath; currentProjectPath = open.FileName; originalFileBytes = null;
                     canvas.SetImage(image); dimensions.Text = Localizer.T("project_loaded");
                     Text = Localizer.T("edit") + " — " + Path.GetFileName(open.FileName);
                 }

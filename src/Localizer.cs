@@ -37,10 +37,10 @@ namespace WelsaTec.Capture
             // "zh-tw" alike. The table codes are then assigned in their own mixed case.
             value = value.ToLowerInvariant();
             // This branch must stay ahead of the plain "zh" test; otherwise "zh-tw" would match
-            // "zh" first and get Simplified text. "zh-hk" and "zh-hant" are sent to the Traditional
-            // table too. Other Chinese names, such as "zh-cn", "zh-sg" or "zh-hans", fall through to
-            // "zh-CN".
-            if (value.StartsWith("zh-tw") || value.StartsWith("zh-hk") || value.StartsWith("zh-hant")) Language = "zh-TW";
+            // "zh" first and get Simplified text. "zh-hk", "zh-mo" and "zh-hant" are sent to the
+            // Traditional table too. Other Chinese names, such as "zh-cn", "zh-sg" or "zh-hans", fall
+            // through to "zh-CN".
+            if (value.StartsWith("zh-tw") || value.StartsWith("zh-hk") || value.StartsWith("zh-mo") || value.StartsWith("zh-hant")) Language = "zh-TW";
             else if (value.StartsWith("zh")) Language = "zh-CN";
             else if (value.StartsWith("de")) Language = "de";
             else if (value.StartsWith("es")) Language = "es";

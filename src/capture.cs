@@ -12,10 +12,10 @@ namespace WelsaTec.Capture {
   public static Bitmap Capture(Rectangle bounds, bool cursor) {
    if (bounds.Width < 1 || bounds.Height < 1) throw new ArgumentException("Invalid capture bounds");
    var bmp = new Bitmap(bounds.Width, bounds.Height, PixelFormat.Format32bppPArgb);
-   using (var g = Graphics.FromImage(bmp)) {
+   try { using (var g = Graphics.FromImage(bmp)) {
     g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size, CopyPixelOperation.SourceCopy);
     if (cursor) DrawCursor(g, bounds.Location);
-   }
+   } } catch { bmp.Dispose(); throw; }
    return bmp;
   }
   public static Rectangle ActiveWindowBounds() {

@@ -351,8 +351,8 @@ namespace WelsaTec.Capture.Tests
                 }
                 TestSupport.Input("key ctrl+y");
                 using (Bitmap redone = editor.Saved()) AssertPixel(Editor.Drawing, redone, 20, 40);
-                // Two undos bring the edit depth to zero, so Save writes the export path's
-                // original bytes.
+                // Two undos bring the edit depth to zero: Save encodes the loaded image again, which
+                // gives the export file's own bytes.
                 TestSupport.Input("key ctrl+z ctrl+z ctrl+s");
                 Assert.Equal(original, File.ReadAllBytes(editor.File));
                 string damaged = Path.Combine(Path.GetDirectoryName(editor.File), "damaged.uvcap");
@@ -364,6 +364,17 @@ namespace WelsaTec.Capture.Tests
                 Assert.DoesNotContain(Localizer.T("project_loaded"), editor.StatusTexts);
                 editor.Click("Save");
                 Assert.Equal(original, File.ReadAllBytes(editor.File));
+                // An unedited project made from another image saves its own image to its export path.
+                string other = Path.Combine(Path.GetDirectoryName(editor.File), "other.png");
+                string otherProject = Path.Combine(Path.GetDirectoryName(editor.File), "other.uvcap");
+                using (Bitmap black = new Bitmap(300, 200))
+                {
+                    using (Graphics graphics = Graphics.FromImage(black)) graphics.Clear(Color.Black);
+                    CaptureProject.Save(otherProject, black, new Bitmap[0], new Bitmap[0], 0, other);
+                }
+                editor.FileDialog("ctrl+shift+o", otherProject);
+                TestSupport.Input("key ctrl+s");
+                using (Bitmap saved = new Bitmap(other)) AssertPixel(Color.Black, saved, 150, 100);
             }
         }
     }

@@ -71,6 +71,17 @@ namespace WelsaTec.Capture.Tests
         }
 
         [Fact]
+        public void RecordingTakesAsLongAsTheVideoLasts()
+        {
+            // At 28 frames a second a frame lasts 35.7 ms; paced in whole milliseconds, frames come 2 % early.
+            string file = Path.Combine(TestSupport.Reset(), "paced.mp4");
+            Stopwatch timer = Stopwatch.StartNew();
+            AdvancedCapture.RecordMp4(new Rectangle(100, 100, 16, 16), file, 10, 28);
+            Assert.True(timer.ElapsedMilliseconds >= 9990, timer.ElapsedMilliseconds + " ms");
+            Assert.Equal("280", Probe(file, "v:0", "nb_read_frames"));
+        }
+
+        [Fact]
         public void SystemSoundIsRecordedAsLongAsTheVideo()
         {
             string root = TestSupport.Reset();
