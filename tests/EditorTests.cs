@@ -335,7 +335,8 @@ namespace WelsaTec.Capture.Tests
             using (Editor editor = new Editor(source))
             {
                 byte[] original = File.ReadAllBytes(editor.File);
-                string project = Path.Combine(Path.GetDirectoryName(editor.File), "work.uvcap");
+                string folder = Path.GetDirectoryName(editor.File);
+                string project = Path.Combine(folder, "work.uvcap");
                 editor.Click("Line"); editor.Drag(new Point(20, 100), new Point(280, 100));
                 editor.Click("Rectangle"); editor.Drag(new Point(20, 20), new Point(80, 60));
                 TestSupport.Input("key ctrl+z");
@@ -355,7 +356,7 @@ namespace WelsaTec.Capture.Tests
                 // gives the export file's own bytes.
                 TestSupport.Input("key ctrl+z ctrl+z ctrl+s");
                 Assert.Equal(original, File.ReadAllBytes(editor.File));
-                string damaged = Path.Combine(Path.GetDirectoryName(editor.File), "damaged.uvcap");
+                string damaged = Path.Combine(folder, "damaged.uvcap");
                 File.WriteAllText(damaged, "not a project");
                 string title = editor.Form.Text;
                 editor.StatusTexts.Clear();
@@ -365,8 +366,8 @@ namespace WelsaTec.Capture.Tests
                 editor.Click("Save");
                 Assert.Equal(original, File.ReadAllBytes(editor.File));
                 // An unedited project made from another image saves its own image to its export path.
-                string other = Path.Combine(Path.GetDirectoryName(editor.File), "other.png");
-                string otherProject = Path.Combine(Path.GetDirectoryName(editor.File), "other.uvcap");
+                string other = Path.Combine(folder, "other.png");
+                string otherProject = Path.Combine(folder, "other.uvcap");
                 using (Bitmap black = new Bitmap(300, 200))
                 {
                     using (Graphics graphics = Graphics.FromImage(black)) graphics.Clear(Color.Black);
