@@ -208,11 +208,11 @@ namespace WelsaTec.Capture
         {
             if (previous == null || next == null) throw new ArgumentNullException();
             // Rotate copies so the caller's bitmaps are not changed.
-            using (Bitmap leftA = new Bitmap(previous)) using (Bitmap leftB = new Bitmap(next))
+            using (Bitmap rotatedPrevious = new Bitmap(previous)) using (Bitmap rotatedNext = new Bitmap(next))
             {
-                leftA.RotateFlip(RotateFlipType.Rotate90FlipNone);
-                leftB.RotateFlip(RotateFlipType.Rotate90FlipNone);
-                return FindVerticalOverlap(leftA, leftB);
+                rotatedPrevious.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                rotatedNext.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                return FindVerticalOverlap(rotatedPrevious, rotatedNext);
             }
         }
 

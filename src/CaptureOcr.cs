@@ -62,10 +62,10 @@ namespace WelsaTec.Capture
                 if (!File.Exists(script)) throw new FileNotFoundException("The local OCR component is missing.", script);
                 string ocrLanguage = OcrLanguage(language);
                 ProcessStartInfo info = new ProcessStartInfo("powershell.exe",
-                    "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + Q(script) +
-                    " -InputPath " + Q(imagePath) +
-                    " -OutputJson " + Q(outputPath) +
-                    " -Language " + Q(ocrLanguage))
+                    "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + Quote(script) +
+                    " -InputPath " + Quote(imagePath) +
+                    " -OutputJson " + Quote(outputPath) +
+                    " -Language " + Quote(ocrLanguage))
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
@@ -160,7 +160,7 @@ namespace WelsaTec.Capture
                 : "Local OCR could not recognize this image.";
         }
 
-        private static string Q(string value)
+        private static string Quote(string value)
         {
             // Wraps in double quotes and doubles embedded quotes so paths with spaces stay one
             // argument.

@@ -148,8 +148,8 @@ namespace WelsaTec.Capture
                 // sits 160 × 100 up-left of the cursor, clamped to the client area.
                 if (!dragging)
                 {
-                    Point available = PointToClient(Cursor.Position);
-                    start = new Point(Math.Max(0, available.X - 160), Math.Max(0, available.Y - 100));
+                    Point pointer = PointToClient(Cursor.Position);
+                    start = new Point(Math.Max(0, pointer.X - 160), Math.Max(0, pointer.Y - 100));
                     current = new Point(Math.Min(Width - 1, start.X + 320), Math.Min(Height - 1, start.Y + 200));
                     dragging = true;
                 }

@@ -35,7 +35,7 @@ public sealed class Mp4Encoder:IDisposable {
     Check(audioOut.SetGUID(MfNative.MF_MT_SUBTYPE,MfNative.MFAudioFormat.AAC)); Check(audioOut.SetUINT32(MfNative.MF_MT_AUDIO_NUM_CHANNELS,audioChannels));
     Check(audioOut.SetUINT32(MfNative.MF_MT_AUDIO_SAMPLES_PER_SECOND,audioSampleRate)); Check(audioOut.SetUINT32(MfNative.MF_MT_AUDIO_BITS_PER_SAMPLE,16));
     Check(audioOut.SetUINT32(MfNative.MF_MT_AUDIO_AVG_BYTES_PER_SECOND,audioChannels==1?12000:20000)); Check(audioOut.SetUINT32(MfNative.MF_MT_AUDIO_BLOCK_ALIGNMENT,1));
-    int ai; Check(writer.AddStream(audioOut,out ai)); audioStream=ai;
+    Check(writer.AddStream(audioOut,out audioStream));
     Check(MfNative.MFCreateMediaType(out audioIn)); Check(audioIn.SetGUID(MfNative.MF_MT_MAJOR_TYPE,MfNative.MFMediaType.Audio));
     Check(audioIn.SetGUID(MfNative.MF_MT_SUBTYPE,audioFloat?MfNative.MFAudioFormat.Float:MfNative.MFAudioFormat.PCM));
     Check(audioIn.SetUINT32(MfNative.MF_MT_AUDIO_NUM_CHANNELS,audioChannels)); Check(audioIn.SetUINT32(MfNative.MF_MT_AUDIO_SAMPLES_PER_SECOND,audioSampleRate));
